@@ -58,14 +58,14 @@ internal static class Program
                 foreach (string file in files)
                 {
                     string path = "Game/" + file.Substring(gameFolder.Length).TrimStart(Path.DirectorySeparatorChar, '/').Replace('\\', '/');
+                    byte[] data = File.ReadAllBytes(file);
                     using (Stream target = zip.CreateEntry(path).Open())
-                    using (FileStream source = File.OpenRead(file))
                     {
-                        source.CopyTo(target);
+                        target.Write(data, 0, data.Length);
                     }
                     if (entries.Length > 0) { entries.Append(','); }
-                    entries.Append("{\"path\":" + Quote(path) + ",\"size\":" + new FileInfo(file).Length
-                        + ",\"sha256\":\"" + Sha256Hex(File.ReadAllBytes(file)) + "\"}");
+                    entries.Append("{\"path\":" + Quote(path) + ",\"size\":" + data.Length
+                        + ",\"sha256\":\"" + Sha256Hex(data) + "\"}");
                 }
             }
             archive = buffer.ToArray();
