@@ -132,10 +132,10 @@ internal static class Program
                     + "state=" + Uri.EscapeDataString(QueryValue(query, "state")) + "&code=" + Issue("code"));
             case "POST /api/auth/browser/exchange":
                 if (!Take("code", QueryValue(form, "code"))) { return Refuse(stream, 400, "Код входа недействителен."); }
-                return SendJson(stream, "{\"result\":true,\"refresh_token\":\"" + Issue("refresh") + "\",\"login\":" + Quote(accountLogin) + "}");
+                return SendSession(stream);
             case "POST /api/auth/refresh":
                 if (!Take("refresh", QueryValue(form, "refresh_token"))) { return Refuse(stream, 401, "Сессия недействительна."); }
-                return SendJson(stream, "{\"result\":true,\"refresh_token\":\"" + Issue("refresh") + "\",\"login\":" + Quote(accountLogin) + "}");
+                return SendSession(stream);
             case "POST /api/auth/logout":
                 Take("refresh", QueryValue(form, "refresh_token"));
                 return SendJson(stream, "{\"result\":true}");
@@ -174,6 +174,14 @@ internal static class Program
     private static bool Take(string kind, string token)
     {
         lock (issuedTokens) { return Known(kind, token) && issuedTokens.Remove(token); }
+    }
+
+    /// <summary>
+    /// Answers a sign-in or refresh with a fresh refresh token for the portal's one login.
+    /// </summary>
+    private static int SendSession(NetworkStream stream)
+    {
+        return SendJson(stream, "{\"result\":true,\"refresh_token\":\"" + Issue("refresh") + "\",\"login\":" + Quote(accountLogin) + "}");
     }
 
     private static int SendJson(NetworkStream stream, string json)
