@@ -663,13 +663,24 @@ internal static class Program
             ThreadPool.QueueUserWorkItem(delegate
             {
                 string problem;
+                bool valid;
+                Exception failure = null;
                 // Hashing runs on a pool thread; only the result is passed back to the dispatcher.
-                bool valid = ValidateManifestFiles(targetManifestJson, out problem);
+                // A file that cannot be read, e.g. one the running game holds open, is reported
+                // instead of ending the process.
+                try { valid = ValidateManifestFiles(targetManifestJson, out problem); }
+                catch (Exception exception) { valid = false; problem = ""; failure = exception; }
                 Dispatcher.BeginInvoke(new Action(delegate
                 {
                     downloading = false;
                     mainActionButton.IsEnabled = true;
                     repairButton.IsEnabled = connected;
+                    if (failure != null)
+                    {
+                        Error("Не удалось проверить файлы: " + failure.Message);
+                        UpdateState();
+                        return;
+                    }
                     // Any mismatch triggers a full download and reinstall instead of repairing
                     // single files.
                     if (!valid)
