@@ -142,9 +142,9 @@ internal static class Program
             progressTrack = Find<Border>("ProgressTrack");
             progressFill = Find<Border>("ProgressFill");
 
-            string builderVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+            string launcherVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
             clientVersionText.Text = targetGameVersion;
-            Find<TextBlock>("BuildVersionText").Text = "CONTRA CITY LAUNCHER · BUILD " + builderVersion;
+            Find<TextBlock>("BuildVersionText").Text = "CONTRA CITY LAUNCHER · BUILD " + launcherVersion;
             Find<Button>("MinimizeButton").Click += delegate { WindowState = WindowState.Minimized; };
             Find<Button>("CloseButton").Click += delegate { Close(); };
             Find<Button>("AccountButton").Click += delegate
