@@ -170,7 +170,7 @@ internal static class Program
                 // The manifest is fetched before the session and state are loaded, so the version
                 // shown and compared is the published one when the server answers.
                 RefreshGameManifest();
-                LoadExistingConfig();
+                LoadExistingSession();
                 UpdateState();
                 BeginAnimation(Window.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)));
             };
@@ -399,7 +399,7 @@ internal static class Program
                     UseShellExecute = true
                 });
                 // The config is deleted 15 seconds later on a pool thread, so the game must read
-                // it within that window; LoadExistingConfig also deletes any leftover at the next
+                // it within that window; LoadExistingSession also deletes any leftover at the next
                 // start.
                 ThreadPool.QueueUserWorkItem(delegate
                 {
@@ -414,7 +414,7 @@ internal static class Program
             }
         }
 
-        private void LoadExistingConfig()
+        private void LoadExistingSession()
         {
             connected = false;
             // Any config left from an earlier launch is removed before the session is restored.
