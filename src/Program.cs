@@ -504,14 +504,14 @@ internal static class Program
             progressText.Text = "Подготовка загрузки";
             SetProgress(0);
             WebClient client = new LongDownloadWebClient();
-            client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(delegate(object sender, DownloadProgressChangedEventArgs args)
+            client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs args)
             {
                 SetProgress(args.ProgressPercentage);
                 // Sizes are shown in MiB: 1048576 bytes is one unit, so 52428800 bytes shows as
                 // 50.0.
                 progressText.Text = string.Format("Загружено {0:N1} из {1:N1} МБ", args.BytesReceived / 1048576.0, args.TotalBytesToReceive / 1048576.0);
-            });
-            client.DownloadFileCompleted += new AsyncCompletedEventHandler(delegate(object sender, AsyncCompletedEventArgs args)
+            };
+            client.DownloadFileCompleted += delegate(object sender, AsyncCompletedEventArgs args)
             {
                 // The client is disposed first, since the handler runs exactly once per download.
                 client.Dispose();
@@ -551,7 +551,7 @@ internal static class Program
                     repairButton.IsEnabled = connected;
                     UpdateState();
                 }
-            });
+            };
             // If the async download cannot even start, the completion handler never runs, so the
             // state is restored here instead.
             try { client.DownloadFileAsync(new Uri(url), archivePath); }
