@@ -1062,7 +1062,6 @@ internal static class Program
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
                 if (response.StatusCode != HttpStatusCode.Found
-                    && response.StatusCode != HttpStatusCode.Redirect
                     && response.StatusCode != HttpStatusCode.MovedPermanently)
                 {
                     throw new InvalidOperationException("Invalid game session response.");
