@@ -87,7 +87,7 @@ internal static class Program
         private readonly Border progressFill;
         private string targetGameVersion = CurrentGameVersion;
         private string targetGameSha256 = ExpectedGameSha256;
-        private string targetGameArchive = "ContraCity_Game-1.0.25.zip";
+        private string targetGameArchive = "ContraCity_Game-" + CurrentGameVersion + ".zip";
         private string targetManifestJson = "";
         private string refreshToken = "";
         private string accountLogin = "";
@@ -782,7 +782,7 @@ internal static class Program
                 targetManifestJson = "";
                 targetGameVersion = CurrentGameVersion;
                 targetGameSha256 = ExpectedGameSha256;
-                targetGameArchive = "ContraCity_Game-1.0.25.zip";
+                targetGameArchive = "ContraCity_Game-" + CurrentGameVersion + ".zip";
             }
         }
 
