@@ -172,7 +172,7 @@ internal static class Program
                 RefreshGameManifest();
                 LoadExistingSession();
                 UpdateState();
-                BeginAnimation(Window.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)));
+                BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)));
             };
         }
 
@@ -205,7 +205,7 @@ internal static class Program
         {
             loginView.Visibility = Visibility.Visible;
             clientView.Visibility = Visibility.Collapsed;
-            loginView.BeginAnimation(Window.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
+            loginView.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
         }
 
         private void BeginBrowserLogin()
